@@ -1,0 +1,4 @@
+namespace FF14TextReaderACT
+{
+    public enum Language { Japanese, English }
+}
