@@ -35,7 +35,10 @@ namespace FF14TextReaderACT
             elementHost = new ElementHost { Dock = DockStyle.Fill, Child = mainView };
             mainView.LoadSettings();
 
-            BouyomiChanClient.TryLaunch();
+            if (SettingsManager.Settings.Tts.StartBouyomiChanOnStartup)
+            {
+                BouyomiChanClient.TryLaunch();
+            }
             
             pluginPage.Controls.Clear();
             pluginPage.Controls.Add(elementHost);

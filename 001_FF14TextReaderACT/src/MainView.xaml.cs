@@ -304,13 +304,13 @@ namespace FF14TextReaderACT
                 chkExcludeDebuffRemoveLog.IsChecked = SettingsManager.Settings.ScriptAlarm.ExcludeDebuffRemoveLog;
 
                 chkNotifyActEvents.IsChecked = SettingsManager.Settings.ScriptAlarm.NotifyActEvents;
-                // Each checkbox's Content text ("00", "1A" and so on) is also its key in
-                // ActEventFilters. An id with no stored entry loads as checked.
+                // Each checkbox's Content text ("00", "1A" and so on) starts its key in
+                // ActEventFilters ("1A: NetworkBuff"). An id with no stored entry loads as checked.
                 foreach (var child in stackActEventFilters.Children)
                 {
                     if (child is CheckBox cb)
                     {
-                        string evtId = cb.Content.ToString()!;
+                        string evtId = ActEventFilterKey(cb);
                         if (SettingsManager.Settings.ScriptAlarm.ActEventFilters.TryGetValue(evtId, out bool isChecked))
                         {
                             cb.IsChecked = isChecked;
@@ -543,7 +543,7 @@ namespace FF14TextReaderACT
             btnTestTts.IsEnabled = false;
             try
             {
-                await BouyomiChanClient.TalkAsync("読み上げテストです。音声が聞こえますか？", isForceSpeech: true, isBypassDictionary: true);
+                await BouyomiChanClient.TalkAsync("読み上げテストです。音声が聞こえますか？", interrupt: true, isTest: true);
             }
             finally
             {
@@ -594,7 +594,7 @@ namespace FF14TextReaderACT
             {
                 if (child is CheckBox cb)
                 {
-                    string evtId = cb.Content.ToString()!;
+                    string evtId = ActEventFilterKey(cb);
                     // All filter checkboxes are written back each time, not only the sender, so
                     // the dictionary always holds every listed id.
                     SettingsManager.Settings.ScriptAlarm.ActEventFilters[evtId] = cb.IsChecked ?? true;
@@ -604,6 +604,16 @@ namespace FF14TextReaderACT
             // the new filters before saving.
             SettingsManager.Settings.ScriptAlarm.RebuildActEventCache();
             SettingsManager.Save();
+        }
+
+        /// <summary>
+        /// The ActEventFilters key that starts with the checkbox's id, or the bare id when the
+        /// settings hold none.
+        /// </summary>
+        private static string ActEventFilterKey(CheckBox cb)
+        {
+            string evtId = cb.Content.ToString()!;
+            return SettingsManager.Settings.ScriptAlarm.ActEventFilters.Keys.FirstOrDefault(k => k.StartsWith(evtId + ":")) ?? evtId;
         }
 
         private void CmbLanguage_SelectionChanged(object sender, SelectionChangedEventArgs e)

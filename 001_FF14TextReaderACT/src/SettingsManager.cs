@@ -253,7 +253,7 @@ namespace FF14TextReaderACT
         private static readonly string FileName = "config.jsonc";
         public static PluginSettings Settings { get; private set; } = new PluginSettings();
 
-        private static string ConfigPath
+        internal static string ConfigPath
         {
             get
             {

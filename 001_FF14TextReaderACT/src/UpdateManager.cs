@@ -189,6 +189,11 @@ namespace FF14TextReaderACT
                     var bytes = await client.GetByteArrayAsync(url);
                     File.WriteAllBytes(zipPath, bytes);
                 }
+
+                if (SettingsManager.Settings.General.VirusCheckOnDownload && !await ScanFileAsync(zipPath))
+                {
+                    throw new Exception("ダウンロードしたファイルのウィルスチェックで問題が検出されました。");
+                }
                 
                 ZipFile.ExtractToDirectory(zipPath, workDir);
 
