@@ -116,7 +116,7 @@ namespace FF14TextReaderACT
                 {
                     // The resource type and its member are found by name in the plugin's assembly,
                     // so a missing name throws and is swallowed into a null result.
-                    object buffEnumValue = Enum.Parse(type, "BuffList_JP");
+                    dynamic buffEnumValue = Enum.Parse(type, "BuffList_JP");
                     _buffDict = repo.GetResourceDictionary(buffEnumValue) as System.Collections.IDictionary;
                     return _buffDict;
                 }
