@@ -50,19 +50,19 @@ namespace FF14TextReaderACT
                 var window = new ScriptAlarmWindow(alarm);
                 window.Closing += (s, e) => { if (!e.Cancel) ClosingWindows.Add(window); };
                 window.Closed += (s, e) => { ClosingWindows.Remove(window); };
+                bool stopped;
                 lock (RunningLock)
                 {
                     // A stop that came while the window was being built leaves no reservation.
-                    if (!RunningWindows.TryGetValue(alarm.Id, out var reserved) || reserved != null)
-                    {
-                        window = null;
-                    }
-                    else
-                    {
-                        RunningWindows[alarm.Id] = window;
-                    }
+                    stopped = !RunningWindows.TryGetValue(alarm.Id, out var reserved) || reserved != null;
+                    if (!stopped) RunningWindows[alarm.Id] = window;
                 }
-                if (window == null) return;
+                if (stopped)
+                {
+                    // Closed rather than dropped, so its page and WebView2 are released.
+                    try { window.Close(); } catch { }
+                    return;
+                }
 
                 // With UseWindow off the window stays hidden, as its constructor sets, but it still
                 // needs its handle for the page to load and run.
