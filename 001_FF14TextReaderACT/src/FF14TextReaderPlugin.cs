@@ -366,7 +366,7 @@ namespace FF14TextReaderACT
                             long actorId = Convert.ToInt64(parts[2], 16);
                             string name = parts[3];
                             int job = 0;
-                            int.TryParse(parts[4], out job);
+                            int.TryParse(parts[4], System.Globalization.NumberStyles.HexNumber, null, out job);
                             string jobName = FF14Utils.GetJobName(job);
 
                             // parts[9] = NPC Name ID, parts[10] = NPC Base ID

@@ -28,6 +28,13 @@ namespace FF14TextReaderACT
         /// </summary>
         private static readonly HashSet<ScriptAlarmWindow> ClosingWindows = new HashSet<ScriptAlarmWindow>();
 
+        /// <summary>
+        /// Windows whose page has finished its first navigation. A window checks once whether its
+        /// page has the event functions, so events go only to pages whose script has run. Guarded
+        /// by RunningLock.
+        /// </summary>
+        private static readonly HashSet<ScriptAlarmWindow> LoadedWindows = new HashSet<ScriptAlarmWindow>();
+
         public static bool IsRunning(string id)
         {
             lock (RunningLock)
@@ -49,7 +56,12 @@ namespace FF14TextReaderACT
                 if (!IsRunning(alarm.Id)) return;
                 var window = new ScriptAlarmWindow(alarm);
                 window.Closing += (s, e) => { if (!e.Cancel) ClosingWindows.Add(window); };
-                window.Closed += (s, e) => { ClosingWindows.Remove(window); };
+                window.Closed += (s, e) =>
+                {
+                    ClosingWindows.Remove(window);
+                    lock (RunningLock) { LoadedWindows.Remove(window); }
+                };
+                window.webView.NavigationCompleted += (s, e) => { lock (RunningLock) { LoadedWindows.Add(window); } };
                 bool stopped;
                 lock (RunningLock)
                 {
@@ -136,7 +148,7 @@ namespace FF14TextReaderACT
             List<ScriptAlarmWindow> windows;
             lock (RunningLock)
             {
-                windows = RunningWindows.Values.Where(w => w != null).ToList();
+                windows = RunningWindows.Values.Where(w => w != null && LoadedWindows.Contains(w)).ToList();
             }
             foreach (var window in windows)
             {
