@@ -99,7 +99,7 @@ namespace FF14TextReaderACT
                     {
                         // The check is repeated here because another caller may have added the
                         // same text after the first lock was released. Duplicates are never stored
-                        // twice.
+                        // twice, and a non-interrupt duplicate is dropped.
                         if (!MessageHistory.Contains(text))
                         {
                             MessageHistory.Enqueue(text);
@@ -108,6 +108,7 @@ namespace FF14TextReaderACT
                                 MessageHistory.Dequeue();
                             }
                         }
+                        else if (!interrupt) return;
                     }
                 }
                 else

@@ -116,7 +116,8 @@ namespace FF14TextReaderACT
                 }
             }
             catch (OperationCanceledException) { }
-            catch (Exception) { }
+            // Any other error ends the replay and is passed on to the caller, which shows it.
+            catch (Exception) { throw; }
             finally
             {
                 // Clearing the source marks the replay as stopped for IsRunning and lets a new

@@ -73,6 +73,8 @@ namespace FF14TextReaderACT
         }
 
         private Dictionary<uint, CombatantSnapshot> _previousState = new Dictionary<uint, CombatantSnapshot>();
+        // Held by the running poll. A timer callback that finds it taken skips its tick.
+        private readonly object _pollLock = new object();
 
         private class CombatantSnapshot
         {
@@ -93,6 +95,7 @@ namespace FF14TextReaderACT
 
         private void PollCombatants(object state)
         {
+            if (!System.Threading.Monitor.TryEnter(_pollLock)) return;
             try
             {
                 dynamic repo = FF14Utils.GetDataRepository();
@@ -215,6 +218,7 @@ namespace FF14TextReaderACT
                 }
             }
             catch (Exception) { }
+            finally { System.Threading.Monitor.Exit(_pollLock); }
         }
 
         private string BuildActorJsonFromCombatant(dynamic c)

@@ -151,8 +151,8 @@ namespace FF14TextReaderACT
         }
 
         /// <summary>
-        /// async void: any exception is swallowed here, so a failed WebView2 startup leaves the
-        /// window blank with no error shown.
+        /// async void: a failed WebView2 startup is logged and shown here, and the window stays
+        /// blank.
         /// </summary>
         private async void InitWebView2Async()
         {
@@ -166,7 +166,11 @@ namespace FF14TextReaderACT
                 ConfigureCoreWebView2();
                 NavigateToAlarm();
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                ActGlobals.oFormActMain?.WriteExceptionLog(ex, "FF14TextReaderACT: WebView2 initialization failed.");
+                MessageBox.Show("WebView2 の初期化に失敗しました:\n" + ex.Message);
+            }
         }
 
         private void ConfigureCoreWebView2()
@@ -257,7 +261,7 @@ namespace FF14TextReaderACT
             }
 
             // Extensionless paths such as directory URLs get no Response at all, and neither do
-            // files that don't exist or fail to open.
+            // files that don't exist. Files that fail to open get 500.
             if (!string.IsNullOrEmpty(extension))
             {
                 // 仮想ホストをスキームと含めて指定し、パス変換を行う
@@ -277,12 +281,17 @@ namespace FF14TextReaderACT
                     // substring length is still taken from the http prefix.
                     localRelativePath = uriStr.Substring(prefix.Length).Split('?')[0].Split('#')[0].Replace("/", "\\");
                 }
+                // Names with spaces or non-ASCII characters arrive percent-encoded.
+                localRelativePath = Uri.UnescapeDataString(localRelativePath);
 
                 string baseDir = Path.GetFullPath(Path.Combine(Environment.CurrentDirectory, ScriptAlarmsDir));
+                // A root file outside script_alarms is served from its own folder instead.
+                string rootDir = Path.GetDirectoryName(Path.GetFullPath(_alarm.RootFilePath));
+                if (!rootDir.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)) baseDir = rootDir;
                 string fullPath = Path.GetFullPath(Path.Combine(baseDir, localRelativePath));
 
                 // After GetFullPath has resolved "..", any path that no longer begins with the
-                // script_alarms base directory is answered with 403 instead of being served.
+                // base directory is answered with 403 instead of being served.
                 if (!fullPath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
                 {
                     e.Response = webView.CoreWebView2.Environment.CreateWebResourceResponse(null, 403, "Forbidden", "");
@@ -333,7 +342,10 @@ namespace FF14TextReaderACT
                             "Expires: 0");
                         e.Response = response;
                     }
-                    catch (Exception) { }
+                    catch (Exception)
+                    {
+                        e.Response = webView.CoreWebView2.Environment.CreateWebResourceResponse(null, 500, "Internal Server Error", "");
+                    }
                 }
             }
         }
@@ -364,12 +376,12 @@ namespace FF14TextReaderACT
                 string absPath = Path.GetFullPath(rootFile).Replace('\\', '/');
                 string baseAbs = Path.GetFullPath(Path.Combine(Environment.CurrentDirectory, ScriptAlarmsDir)).Replace('\\', '/');
 
-                string relPath = absPath;
+                string relPath = Path.GetFileName(absPath);
                 if (absPath.StartsWith(baseAbs, StringComparison.OrdinalIgnoreCase))
                 {
                     // A root file inside script_alarms becomes a path relative to it. A root file
-                    // outside it keeps its absolute path, which the request handler then resolves
-                    // against the base directory.
+                    // outside it is named alone, and the request handler serves it from its own
+                    // folder.
                     relPath = absPath.Substring(baseAbs.Length).TrimStart('/');
                 }
 

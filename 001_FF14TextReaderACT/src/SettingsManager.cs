@@ -301,6 +301,7 @@ namespace FF14TextReaderACT
                 
                 if (Settings.General == null) Settings.General = new GeneralSettings();
                 if (Settings.Tts == null) Settings.Tts = new TtsSettings();
+                if (Settings.Tts.Conditions == null) Settings.Tts.Conditions = new List<TtsCondition>();
                 if (Settings.ScriptAlarm == null) Settings.ScriptAlarm = new ScriptAlarmSettings();
                 if (Settings.ScriptAlarm.ActEventFilters == null) Settings.ScriptAlarm.ActEventFilters = new Dictionary<string, bool>();
 

@@ -20,6 +20,7 @@ namespace FF14TextReaderACT
             { "1e", "Yell" },
             { "0b", "Shout" },
             { "0c", "Tell" },
+            { "0d", "Tell" },
             { "38", "Echo" },
             { "0e", "Party" },
             { "0f", "Alliance" },

@@ -59,6 +59,14 @@ namespace FF14TextReaderACT.Tests
             Assert.Null(Speak("00|t|000E|Alys", any));
         }
 
+        [Fact]
+        public void SentAndReceivedTellsAreBothTell()
+        {
+            var tell = new TtsCondition { Name = "t", ChatTypes = new List<string> { "Tell" } };
+            Assert.Equal("hi", Speak("00|t|000C|Alys|hi|", tell));
+            Assert.Equal("hi", Speak("00|t|000D|Alys|hi|", tell));
+        }
+
         [Theory]
         [InlineData("部分一致", "on", true)]
         [InlineData("完全一致", "stack on", false)]
